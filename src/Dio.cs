@@ -518,6 +518,9 @@ namespace PRILEVIK.DIO.NETCORE
                 {
                     networkStream.Close();
                     networkStream.Dispose();
+                    cdt.result[0] = true;
+                    cdt.errorCode = (Int32)(ErrorCode.success);
+                    cdt.errorDescription = "success";
                 }
             }
             catch (Exception exp)
