@@ -1009,7 +1009,7 @@ namespace PRILEVIK.DIO.NETCORE
                     cdt.errorCode = (Int32)(ErrorCode.portNumberOutOfRange);
                     cdt.errorDescription = "Port number out of range";
                 }
-                else if (velue.Length > 7)
+                else if (velue.Length > 8)
                 {
                     cdt.errorCode = (Int32)(ErrorCode.bitNumberOutOfRange);
                     cdt.errorDescription = "Bit number out of range";
