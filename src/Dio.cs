@@ -322,8 +322,8 @@ namespace PRILEVIK.DIO.NETCORE
             {
                 processing = false;
                 responseReady = false;
-                // Runs even if Open threw. Any previous TCP stream is closed here, whether or not
-                // the serial open succeeded.
+                // Runs even if Open threw. Any previous TCP stream is closed and cleared here, whether
+                // or not the serial open succeeded, so WriteToPort sends over the serial port.
                 communication = "Serial";
                 try
                 {
@@ -331,6 +331,7 @@ namespace PRILEVIK.DIO.NETCORE
                     {
                         networkStream.Close();
                         networkStream.Dispose();
+                        networkStream = null;
                     }
                 }
                 catch { }
