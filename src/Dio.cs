@@ -1136,11 +1136,49 @@ namespace PRILEVIK.DIO.NETCORE
             responseReady = false;
             try
             {
+                txBuf[0] = 0x02;
+                txBuf[1] = 0x08;
+                txBuf[2] = (byte)TypeOfData.checkVersion;
+                txBuf[3] = 0xff;
+                txBuf[4] = 0xff;
+                txBuf[5] = 0xff;
+                txBuf[6] = Checksum(txBuf, 1, 5);
+                txBuf[7] = 0x03;
+                txLength = txBuf[1];
+                WriteToPort(txBuf, txLength);
                 myTimer.Start();
                 while (responseReady == false) ;
                 myTimer.Stop();
+                if (rxLength >= 8)
+                {
+                    if (Datavalidate(rxBuf, rxLength) == true)
+                    {
+                        cdt.result[0] = true;
+                        cdt.errorCode = (int)(ErrorCode.success);
+                        cdt.errorDescription = "success";
+                    }
+                    else
+                    {
+                        cdt.errorCode = (Int32)(ErrorCode.dataNotPrpper);
+                        cdt.errorDescription = "Received data not properly";
+                    }
+                }
+                else if (rxLength == 0)
+                {
+                    cdt.errorCode = (Int32)(ErrorCode.communicationfailure);
+                    cdt.errorDescription = "Communication failure";
+                }
+                else
+                {
+                    cdt.errorCode = (Int32)(ErrorCode.dataNotPrpper);
+                    cdt.errorDescription = "Received data not properly";
+                }
             }
-            catch (Exception) {; }
+            catch (Exception exp)
+            {
+                cdt.errorCode = (Int32)(ErrorCode.exception);
+                cdt.errorDescription = exp.ToString();
+            }
             finally
             {
                 rxLength = 0;
@@ -1162,7 +1200,8 @@ namespace PRILEVIK.DIO.NETCORE
             readBit = 3,
             writePort = 4,
             writeBit = 5,
-            softReset = 6
+            softReset = 6,
+            checkVersion = 7
         }
         /// <summary>
         /// Values match the numbered codes in the method summaries. 0 means no code was set.
