@@ -538,7 +538,8 @@ namespace PRILEVIK.DIO.NETCORE
         }
         /// <summary>
         /// Polls every 20 ms. It drains available data in chunks of up to 32 bytes into rxBuf and
-        /// raises responseReady at 8 bytes. Only SocketException is caught inside the loop.
+        /// raises responseReady at 8 bytes. Any exception inside the loop is caught: NetworkStream
+        /// reports a failed read as IOException, and PortClose may close the stream mid-poll.
         /// </summary>
         static void IPPortreadingThreadFunction()
         {
@@ -571,7 +572,7 @@ namespace PRILEVIK.DIO.NETCORE
                         }
                     }
                 }
-                catch (SocketException)
+                catch (Exception)
                 {
 
                 }
