@@ -47,10 +47,10 @@ namespace PRILEVIK.DIO.NETCORE
         private static string IPAddress = "";
         private static Int32 IPPort = 0;
         /// <summary>
-        /// Gate for the public calls. Each one spins until it is false, sets it, and clears it in
-        /// finally.
+        /// Gate for the public calls. Each one spins until it sets it from false to true in one
+        /// atomic step, and clears it in finally.
         /// </summary>
-        private static Boolean processing = false;
+        private static volatile Boolean processing = false;
         /// <summary>
         /// 100 ms reply timeout. When it elapses, MyTimerElapsed ends the busy-wait with rxLength
         /// set to 0.
@@ -82,7 +82,7 @@ namespace PRILEVIK.DIO.NETCORE
                 Array.Clear(txBuf, 0, txBuf.Length); ;
             }
             catch { }
-            finally { processing = false; responseReady = false; }
+            finally { responseReady = false; }
             return 1;
         }
         /// <summary>
@@ -278,10 +278,9 @@ namespace PRILEVIK.DIO.NETCORE
         /// </summary>
         public static Perameter OpenSerialPort(string Comport)
         {
-            // Spin-wait until no other call is running. The check and the set are two separate
-            // steps.
-            while (processing) { }
-            processing = true;
+            // Spin-wait until no other call is running. The check and the set are one atomic
+            // step.
+            while (Interlocked.CompareExchange(ref processing, true, false)) { }
             Perameter cdt;
             cdt.result = new bool[1];
             cdt.result[0] = false;
@@ -350,8 +349,7 @@ namespace PRILEVIK.DIO.NETCORE
         /// </summary>
         public static Perameter Close_serial_Port(string Comport)
         {
-            while (processing) { }
-            processing = true;
+            while (Interlocked.CompareExchange(ref processing, true, false)) { }
             Perameter cdt;
             cdt.result = new bool[1];
             cdt.result[0] = false;
@@ -427,8 +425,7 @@ namespace PRILEVIK.DIO.NETCORE
         /// </summary>
         public static Perameter PortOpen(string ipAddress, Int32 port)
         {
-            while (processing) { }
-            processing = true;
+            while (Interlocked.CompareExchange(ref processing, true, false)) { }
             Perameter cdt;
             cdt.result = new bool[1];
             cdt.result[0] = false;
@@ -503,8 +500,7 @@ namespace PRILEVIK.DIO.NETCORE
         /// </summary>
         public static Perameter PortClose(string ipAddress, Int32 Port)
         {
-            while (processing) { }
-            processing = true;
+            while (Interlocked.CompareExchange(ref processing, true, false)) { }
             Perameter cdt;
             cdt.result = new bool[1];
             cdt.result[0] = false;
@@ -647,8 +643,7 @@ namespace PRILEVIK.DIO.NETCORE
         /// <returns>Return the Digital in put output</returns>
         public static Perameter ReadAll()
         {
-            while (processing) { }
-            processing = true;
+            while (Interlocked.CompareExchange(ref processing, true, false)) { }
             Perameter cdt;
             cdt.result = new bool[24];
             cdt.errorCode = 0;
@@ -727,8 +722,7 @@ namespace PRILEVIK.DIO.NETCORE
         /// <returns>Return the 8 bits of the port</returns>
         public static Perameter Read(Int32 portNumber)
         {
-            while (processing) { }
-            processing = true;
+            while (Interlocked.CompareExchange(ref processing, true, false)) { }
             Perameter cdt;
             cdt.result = new bool[8];
             cdt.errorCode = 0;
@@ -814,8 +808,7 @@ namespace PRILEVIK.DIO.NETCORE
         /// <param name="bit_number">0,1,2,3,4,5,6,7</param>
         public static Perameter Read(Int32 portNumber, Int32 bit_number)
         {
-            while (processing) { }
-            processing = true;
+            while (Interlocked.CompareExchange(ref processing, true, false)) { }
             Perameter cdt;
             cdt.result = new bool[1];
             cdt.result[0] = false;
@@ -907,8 +900,7 @@ namespace PRILEVIK.DIO.NETCORE
         /// <param name="velue">true,false</param>
         public static Perameter Write(Int32 portNumber, Int32 bit_number, Boolean velue)
         {
-            while (processing) { }
-            processing = true;
+            while (Interlocked.CompareExchange(ref processing, true, false)) { }
             Perameter cdt;
             cdt.result = new bool[1];
             cdt.result[0] = false;
@@ -996,8 +988,7 @@ namespace PRILEVIK.DIO.NETCORE
         /// </summary>
         public static Perameter Write(Int32 portNumber, Boolean[] velue)
         {
-            while (processing) { }
-            processing = true;
+            while (Interlocked.CompareExchange(ref processing, true, false)) { }
             Perameter cdt;
             cdt.result = new bool[1];
             cdt.result[0] = false;
@@ -1081,8 +1072,7 @@ namespace PRILEVIK.DIO.NETCORE
         /// </summary>
         public static Perameter SoftReset()
         {
-            while (processing) { }
-            processing = true;
+            while (Interlocked.CompareExchange(ref processing, true, false)) { }
             Perameter cdt;
             cdt.result = new bool[1];
             cdt.result[0] = false;
@@ -1127,8 +1117,7 @@ namespace PRILEVIK.DIO.NETCORE
         /// </summary>
         public static Perameter CheckVersion(string Comport)
         {
-            while (processing) { }
-            processing = true;
+            while (Interlocked.CompareExchange(ref processing, true, false)) { }
             Perameter cdt;
             cdt.result = new bool[1];
             cdt.result[0] = false;
