@@ -436,10 +436,11 @@ namespace PRILEVIK.DIO.NETCORE
             IPPort = port;
             try
             {
-
+                // Before the ping, so a failed ping still leaves the reply timer able to end a
+                // later call's wait.
+                BoardInitialize();
                 if (Dio.NetworkMonitoring(Dio.IPAddress))
                 {
-                    BoardInitialize();
                     tcpClient = new TcpClient();
                     tcpClient.Connect(ipAddress, port);
                     networkStream = tcpClient.GetStream();

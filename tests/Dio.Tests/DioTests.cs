@@ -2,6 +2,8 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.Loader;
 using System.Threading.Tasks;
 using DioBoard;
 using PRILEVIK.DIO.NETCORE;
@@ -199,6 +201,22 @@ namespace DioTests
             Int32 port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
             Assert.Equal(6, Dio.PortOpen("127.0.0.1", port).errorCode);
+        }
+
+        [Fact]
+        public void ACallAfterAFailedPingTimesOutWithCode3()
+        {
+            // A copy of Dio that no earlier test has opened, as in a new process. With no address
+            // given, no ping answers.
+            Assembly fresh = new AssemblyLoadContext(null, true).LoadFromAssemblyPath(typeof(Dio).Assembly.Location);
+            Type dio = fresh.GetType(typeof(Dio).FullName);
+            object opened = dio.GetMethod("PortOpen").Invoke(null, new object[] { "", board.TcpPort });
+            Task<object> read = Task.Run(() => dio.GetMethod("ReadAll").Invoke(null, null));
+            Assert.True(read.Wait(5000));
+            foreach (object cdt in new[] { opened, read.Result })
+            {
+                Assert.Equal(3, cdt.GetType().GetField("errorCode").GetValue(cdt));
+            }
         }
         #endregion faults
     }
