@@ -441,6 +441,11 @@ namespace PRILEVIK.DIO.NETCORE
                 BoardInitialize();
                 if (Dio.NetworkMonitoring(Dio.IPAddress))
                 {
+                    // A previous link's reading thread is ended and its client closed, so one
+                    // thread reads and no socket is left open.
+                    keeprunning = false;
+                    if (DataReceivingThread != null) { DataReceivingThread.Join(); }
+                    if (tcpClient != null) { tcpClient.Close(); }
                     tcpClient = new TcpClient();
                     tcpClient.Connect(ipAddress, port);
                     networkStream = tcpClient.GetStream();
