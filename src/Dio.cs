@@ -302,8 +302,8 @@ namespace PRILEVIK.DIO.NETCORE
                 Port.NewLine = "\r\n";
                 Port.WriteTimeout = 500;
                 Port.ReadTimeout = 500;
-                // A handler is added on every open, so repeated opens give repeated DataReceived
-                // subscriptions.
+                // Removed before it is added, so repeated opens keep one DataReceived subscription.
+                Port.DataReceived -= new SerialDataReceivedEventHandler(DataReceivedHandler);
                 Port.DataReceived += new SerialDataReceivedEventHandler(DataReceivedHandler);
                 Port.Open();
                 #endregion assign the serial setting
