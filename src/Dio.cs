@@ -611,7 +611,7 @@ namespace PRILEVIK.DIO.NETCORE
             Boolean ping = false;
             try
             {
-                System.Net.NetworkInformation.Ping pingSender = new System.Net.NetworkInformation.Ping();
+                using System.Net.NetworkInformation.Ping pingSender = new System.Net.NetworkInformation.Ping();
                 System.Net.NetworkInformation.PingOptions options = new System.Net.NetworkInformation.PingOptions();
                 options.DontFragment = true;
                 string data = "aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa";
