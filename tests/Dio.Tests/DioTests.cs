@@ -204,16 +204,15 @@ namespace DioTests
         }
 
         [Fact]
-        public void ACallAfterAFailedPingTimesOutWithCode3()
+        public async Task ACallAfterAFailedPingTimesOutWithCode3()
         {
             // A copy of Dio that no earlier test has opened, as in a new process. With no address
             // given, no ping answers.
             Assembly fresh = new AssemblyLoadContext(null, true).LoadFromAssemblyPath(typeof(Dio).Assembly.Location);
             Type dio = fresh.GetType(typeof(Dio).FullName);
             object opened = dio.GetMethod("PortOpen").Invoke(null, new object[] { "", board.TcpPort });
-            Task<object> read = Task.Run(() => dio.GetMethod("ReadAll").Invoke(null, null));
-            Assert.True(read.Wait(5000));
-            foreach (object cdt in new[] { opened, read.Result })
+            object read = await Task.Run(() => dio.GetMethod("ReadAll").Invoke(null, null)).WaitAsync(TimeSpan.FromSeconds(5));
+            foreach (object cdt in new[] { opened, read })
             {
                 Assert.Equal(3, cdt.GetType().GetField("errorCode").GetValue(cdt));
             }
