@@ -79,7 +79,7 @@ namespace PRILEVIK.DIO.NETCORE
                 myTimer.Enabled = true;
                 myTimer.Stop();
                 Array.Clear(rxBuf, 0, rxBuf.Length);
-                Array.Clear(txBuf, 0, txBuf.Length); ;
+                Array.Clear(txBuf, 0, txBuf.Length);
             }
             catch { }
             finally { responseReady = false; }
