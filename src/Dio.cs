@@ -177,7 +177,7 @@ namespace PRILEVIK.DIO.NETCORE
                 {
                     for (int bit_number = 0; bit_number < 8; bit_number++)
                     {
-                        byteValue = Convert.ToBoolean((byte)(buf[port] >> bit_number) & 1);
+                        byteValue = Convert.ToBoolean((buf[port] >> bit_number) & 1);
                         boolarray[(port - 3) * 8 + bit_number] = byteValue;
                     }
                 }
@@ -198,7 +198,7 @@ namespace PRILEVIK.DIO.NETCORE
             bool byteValue;
             try
             {
-                byteValue = Convert.ToBoolean((byte)(buf[3] >> 0) & 1);
+                byteValue = Convert.ToBoolean((buf[3] >> 0) & 1);
             }
             catch { byteValue = false; }
             return byteValue;
@@ -212,7 +212,7 @@ namespace PRILEVIK.DIO.NETCORE
             bool bitValues = false;
             try
             {
-                bitValues = Convert.ToBoolean((byte)(buf[0] >> 0) & 1);
+                bitValues = Convert.ToBoolean((buf[0] >> 0) & 1);
             }
             catch { bitValues = false; }
             return bitValues;
