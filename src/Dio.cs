@@ -145,22 +145,23 @@ namespace PRILEVIK.DIO.NETCORE
         #endregion validation
         #region CheckSubFunctions
         /// <summary>
-        /// Unpacks port bytes from buf[3] onward into bits, least significant bit first. Type 2
-        /// unpacks one byte into 8 bits; every other type unpacks three bytes into 24 bits. If
-        /// buf[4]=0x05, entries 8 and 10 are true. On any exception it returns 24 false values.
+        /// Unpacks port bytes from buf[3] onward into bits, least significant bit first. Type
+        /// readPort unpacks one byte into 8 bits; every other type unpacks three bytes into 24
+        /// bits. If buf[4]=0x05, entries 8 and 10 are true. On any exception it returns 24 false
+        /// values.
         /// </summary>
-        static bool[] CheckRecivedData(byte[] buf, Int32 buf_length, Int32 type)
+        static bool[] CheckRecivedData(byte[] buf, Int32 buf_length, TypeOfData type)
         {
             bool[] boolarray;
             Int32 portnumber = 0;
             try
             {
-                if (type == 1)
+                if (type == TypeOfData.readAll)
                 {
                     boolarray = new bool[24];
                     portnumber = 3;
                 }
-                else if (type == 2)
+                else if (type == TypeOfData.readPort)
                 {
                     boolarray = new bool[8];
                     portnumber = 1;
@@ -677,7 +678,7 @@ namespace PRILEVIK.DIO.NETCORE
                 {
                     if (Datavalidate(rxBuf, rxLength) == true)
                     {
-                        cdt.result = CheckRecivedData(rxBuf, rxLength, (int)(TypeOfData.readAll));
+                        cdt.result = CheckRecivedData(rxBuf, rxLength, TypeOfData.readAll);
                         cdt.errorCode = (int)(ErrorCode.success);
                         cdt.errorDescription = "success";
                     }
@@ -762,7 +763,7 @@ namespace PRILEVIK.DIO.NETCORE
 
                         if (Datavalidate(rxBuf, rxLength) == true)
                         {
-                            cdt.result = CheckRecivedData(rxBuf, rxLength, (int)(TypeOfData.readPort));
+                            cdt.result = CheckRecivedData(rxBuf, rxLength, TypeOfData.readPort);
                             cdt.errorCode = (Int32)(ErrorCode.success);
                             cdt.errorDescription = "success";
                         }
