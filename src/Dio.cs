@@ -109,17 +109,17 @@ namespace PRILEVIK.DIO.NETCORE
         /// </summary>
         static Boolean Datavalidate(byte[] buf, Int32 len)
         {
-            Boolean isDataReceived = false;
+            Boolean isValid = false;
             if ((buf[0] == 0x02) && (buf[len - 1] == 0x03))
             {
-                byte temp = buf[len - 2];
-                byte i = Checksum(buf, 1, 5);
-                if (temp == i)
+                byte receivedChecksum = buf[len - 2];
+                byte checksum = Checksum(buf, 1, 5);
+                if (receivedChecksum == checksum)
                 {
-                    isDataReceived = true;
+                    isValid = true;
                 }
             }
-            return isDataReceived;
+            return isValid;
         }
         /// <summary>
         /// Sums buf[startofset..endofset] inclusive and keeps the low 8 bits. For a read-all
@@ -153,33 +153,33 @@ namespace PRILEVIK.DIO.NETCORE
         static bool[] CheckRecivedData(byte[] buf, Int32 buf_length, TypeOfData type)
         {
             bool[] boolarray;
-            Int32 portnumber = 0;
+            Int32 portCount = 0;
             try
             {
                 if (type == TypeOfData.readAll)
                 {
                     boolarray = new bool[24];
-                    portnumber = 3;
+                    portCount = 3;
                 }
                 else if (type == TypeOfData.readPort)
                 {
                     boolarray = new bool[8];
-                    portnumber = 1;
+                    portCount = 1;
                 }
                 else
                 {
                     boolarray = new bool[24];
-                    portnumber = 3;
+                    portCount = 3;
                 }
-                bool byteValue;
+                bool bitValue;
                 // Data bytes start at offset 3 (after 0x02, length and type), so port 3 maps to
                 // result entries 0..7.
-                for (int port = 3; port < (portnumber + 3); port++)
+                for (int port = 3; port < (portCount + 3); port++)
                 {
                     for (int bit_number = 0; bit_number < 8; bit_number++)
                     {
-                        byteValue = Convert.ToBoolean((buf[port] >> bit_number) & 1);
-                        boolarray[(port - 3) * 8 + bit_number] = byteValue;
+                        bitValue = Convert.ToBoolean((buf[port] >> bit_number) & 1);
+                        boolarray[(port - 3) * 8 + bit_number] = bitValue;
                     }
                 }
             }
@@ -196,13 +196,13 @@ namespace PRILEVIK.DIO.NETCORE
         /// </summary>
         static bool CheckRecivedData(byte[] buf, Int32 bufLength)
         {
-            bool byteValue;
+            bool bitValue;
             try
             {
-                byteValue = Convert.ToBoolean((buf[3] >> 0) & 1);
+                bitValue = Convert.ToBoolean((buf[3] >> 0) & 1);
             }
-            catch { byteValue = false; }
-            return byteValue;
+            catch { bitValue = false; }
+            return bitValue;
         }
 
         /// <summary>
@@ -400,11 +400,11 @@ namespace PRILEVIK.DIO.NETCORE
         {
             try
             {
-                Int32 offset = (Port.BytesToRead);
-                Byte[] temp = new Byte[offset];
-                Port.Read(temp, 0, offset);
+                Int32 bytesToRead = Port.BytesToRead;
+                Byte[] temp = new Byte[bytesToRead];
+                Port.Read(temp, 0, bytesToRead);
                 Array.Copy(temp, 0, rxBuf, rxLength, temp.Length);
-                rxLength += offset;
+                rxLength += bytesToRead;
                 if (rxLength >= 8)
                 {
                     responseReady = true;
