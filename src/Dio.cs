@@ -75,6 +75,8 @@ namespace PRILEVIK.DIO.NETCORE
         {
             try
             {
+                // Removed before it is added, so repeated opens keep one Elapsed subscription.
+                myTimer.Elapsed -= new System.Timers.ElapsedEventHandler(MyTimerElapsed);
                 myTimer.Elapsed += new System.Timers.ElapsedEventHandler(MyTimerElapsed);
                 myTimer.Enabled = true;
                 myTimer.Stop();
